@@ -117,7 +117,7 @@ namespace Quanotra.Partout.Telemetry.Client
         /// </summary>
         private static string GetServerRootUri()
         {
-            return "https://telemetry.example/";
+            return Environment.GetEnvironmentVariable ("TELEMETRY_SERVER_ROOT") ?? "https://telemetry.example/";
         }
     }
 }
