@@ -183,9 +183,9 @@ namespace Quanotra.CresusUpdater
             // Both locations use the same file name, under the common and the per-user data
             // folders.
             this.path = System.IO.Path.Combine (path, GlobalSettings.Filename);
-            var macpath = Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData);
-            macpath = System.IO.Path.Combine (macpath, "Quanotra");
-            this.macPath = System.IO.Path.Combine (macpath, GlobalSettings.Filename);
+            var userpath = Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData);
+            userpath = System.IO.Path.Combine (userpath, "Quanotra");
+            this.userPath = System.IO.Path.Combine (userpath, GlobalSettings.Filename);
         }
         
         
@@ -211,9 +211,9 @@ namespace Quanotra.CresusUpdater
                     this.LoadMachineId (guidPrefix, this.path);
                 }
 
-                else if (System.IO.File.Exists (this.macPath))
+                else if (System.IO.File.Exists (this.userPath))
                 {
-                    this.LoadMachineId (guidPrefix, this.macPath);
+                    this.LoadMachineId (guidPrefix, this.userPath);
                 }
             }
             catch (System.Exception ex)
@@ -239,7 +239,7 @@ namespace Quanotra.CresusUpdater
                 {
                     try
                     {
-                        this.SaveMachineId (guidPrefix, this.macPath);
+                        this.SaveMachineId (guidPrefix, this.userPath);
                     }
                     catch (System.Exception ex)
                     {
@@ -280,7 +280,7 @@ namespace Quanotra.CresusUpdater
         private static readonly string Filename = "CresusUpdater (global).settings"; // machine guid is shared inside the machine
 
         private readonly string path;
-        private readonly string macPath;
+        private readonly string userPath;
 
         private Guid machineGuid;
     }
