@@ -254,7 +254,7 @@ namespace Quanotra.CresusUpdater
             return this.machineGuid != Guid.Empty;
         }
 
-        private void SaveMachineId(object prefix, string path)
+        private void SaveMachineId(string prefix, string path)
         {
             var lines = new List<string> ();
             lines.Add (prefix + this.machineGuid.ToString ());
